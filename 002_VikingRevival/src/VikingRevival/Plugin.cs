@@ -1,8 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyX = HarmonyLib.Harmony;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Newtonsoft.Json;
@@ -146,6 +144,7 @@ public sealed class Plugin:BaseUnityPlugin{
     internal Core.PlayerState State(long id)=>View?.Players.FirstOrDefault(p=>p.Id==id);
     internal bool Locked(Player p)=>p&&p.IsDead();
     internal bool Locked(Character c)=>c is Player p&&Locked(p);
+    internal bool CheckFatal(Player p)=>!Locked(p);
     internal bool Bypass=>nativeDeathDepth>0;
     /// <summary>
     /// Order matters here: the depth counter must be raised before BeginNativeDeath so that Bypass
