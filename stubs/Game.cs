@@ -59,8 +59,11 @@ public class Character : MonoBehaviour
         float speed = m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
         m_seman.ApplyStatusEffectSpeedMods(ref speed);
         var velocity = m_moveDir * speed;
-        m_currentVel = new Vector3(velocity.x, m_currentVel.y, velocity.z);
-        transform.position += m_currentVel * dt;
+        m_currentVel = new Vector3(velocity.x, m_currentVel.y - 20f * dt, velocity.z);
+        var position = transform.position + m_currentVel * dt;
+        // The ground is flat at height 0.
+        if (position.y <= 0f) { position.y = 0f; m_currentVel.y = 0f; }
+        transform.position = position;
     }
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public Vector3 GetMoveDir() => m_moveDir;
