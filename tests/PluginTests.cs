@@ -134,10 +134,13 @@ public class LoadAndServerTests
         Assert.Equal(TransactionPhase.Channeling, peer.Attempt("t1").Phase);
         var again = new Peer(5);
         again.Info.m_characterID = peer.Info.m_characterID;
+        w.Frames(.1);
+        peer.Zdo.SetOwner(5);
+        again.Send("hello");
+        Assert.Null(again.Latest);
         ZNet.instance.GetPeers().Remove(peer.Info);
         w.Frames(.3);
         Assert.Equal(TransactionPhase.Aborted, other.Attempt("t1").Phase);
-        peer.Zdo.SetOwner(5);
         again.Send("hello");
         Assert.NotNull(again.Latest);
     }
