@@ -68,7 +68,6 @@ public class Character : MonoBehaviour
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
     public Vector3 GetVelocity() => m_currentVel;
     public bool IsDead() => m_isDead;
     public bool IsSwimming() => m_swimming;
