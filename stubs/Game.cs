@@ -305,7 +305,6 @@ public class InventoryGui
     public static bool IsVisible() => s_visible;
     [MethodImpl(NoInlining)]
     public void Show(object container) => s_visible = true;
-    public void Hide() => s_visible = false;
 }
 
 public class ItemDrop : MonoBehaviour
