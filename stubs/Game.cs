@@ -99,7 +99,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected Inventory m_inventory = new Inventory(8, 4);
     protected ItemDrop.ItemData m_rightItem;
     public Inventory GetInventory() => m_inventory;
     [MethodImpl(NoInlining)]
@@ -169,7 +169,7 @@ public class Player : Humanoid
         var body = new GameObject(name + "_ragdoll", typeof(ZNetView), typeof(Ragdoll));
         body.transform.position = transform.position;
         m_ragdoll = body.GetComponent<Ragdoll>();
-        new Inventory("Grave", 8, 4).MoveInventoryToGrave(m_inventory);
+        new Inventory(8, 4).MoveInventoryToGrave(m_inventory);
         Game.instance.SavePlayerProfile(false, false);
         Game.instance.RequestRespawn(10f, afterDeath: true);
     }
@@ -268,8 +268,7 @@ public class Inventory
 {
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     readonly int m_width, m_height;
-    public string m_name;
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(int width, int height) { m_width = width; m_height = height; }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     ItemDrop.ItemData Stack(ItemDrop.ItemData item, int amount) =>
         m_inventory.FirstOrDefault(i => i.m_dropPrefab == item.m_dropPrefab && i.m_stack + amount <= i.m_maxStack);
