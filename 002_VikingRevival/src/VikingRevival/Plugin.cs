@@ -64,9 +64,9 @@ public sealed class Plugin:BaseUnityPlugin{
     internal void Died(Player p){
         if(!Owner(p))return;
         // If another patch cut the native death short, the tail flag was never set. Revival is
-        // then dropped for this event and a normal respawn is requested after 10 seconds so the
-        // player is not stuck dead.
-        if(!p.IsDead()||!nativeTailReached){nativeWaiting=false;Logger.LogWarning("Another death patch skipped the expected native death sequence. Revival disabled for this event.");if(p.IsDead())Game.instance.RequestRespawn(10,true);return;}
+        // then dropped for this event: the server is told to give up its window and the event is
+        // acknowledged, and a normal respawn is requested after 10 seconds so the player is not stuck dead.
+        if(!p.IsDead()||!nativeTailReached){nativeWaiting=false;if(!string.IsNullOrEmpty(nativeDeathEvent)){p.m_customData[CompletedDeathKey]=world+":"+nativeDeathEvent;Send(new Wire{Op="giveup",Event=nativeDeathEvent});AcknowledgeCompletedDeath(p);}Logger.LogWarning("Another death patch skipped the expected native death sequence. Revival disabled for this event.");if(p.IsDead())Game.instance.RequestRespawn(10,true);return;}
         nativeCompleted=true;
         // Records that this event finished its native death. Later ticks use this to acknowledge
         // the death to the server.
