@@ -227,7 +227,7 @@ public class PlayTests
         w.Frames(.1);
         var begin = server.Requests.Last(r => r.Op == "begin");
         Assert.Equal((int)Tier.Minor, begin.Tier);
-        var attempt = new Attempt { Id = begin.Id, Rescuer = World.LocalId, Target = 2002, Event = "e", Phase = TransactionPhase.Consuming };
+        var attempt = new Attempt { Id = begin.Id, Rescuer = World.LocalId, Target = 2002, Event = "e", Phase = TransactionPhase.Preparing };
         void Report(long sequence) { var snapshot = State("s", sequence, Downed(2002, 60)); snapshot.Attempts.Add(attempt); server.State(snapshot); }
         Report(2);
         w.Frames(.1);
@@ -236,7 +236,7 @@ public class PlayTests
         Assert.Contains(Escrow, Game.instance.m_savedCustomData.Keys);
         Assert.Contains(server.Requests, r => r.Op == "receipt" && r.Id == begin.Id);
         for (int i = 0; i < 32; i++) inventory.Add(Example.Host.Item("MeadHealthMajor", 10));
-        attempt.Phase = TransactionPhase.Cancelled;
+        attempt.Phase = TransactionPhase.Aborted;
         Report(3);
         w.Frames(.2);
         Assert.Contains("Make room for your refunded healing mead", w.Texts);

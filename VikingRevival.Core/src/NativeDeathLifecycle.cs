@@ -1,6 +1,6 @@
 namespace VikingRevival.Core
 {
-    public enum DeathDecision { Wait, Revive, Respawn, Revived = Revive }
+    public enum DeathDecision { Wait, Revive, Respawn }
     public static class NativeDeathLifecycle
     {
         public static DeathDecision Decide(PlayerState state, string evt, bool fresh, bool requestedRespawn, double now, double confirmationUntil)

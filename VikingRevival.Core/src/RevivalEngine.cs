@@ -5,9 +5,9 @@ using System.Linq;
 namespace VikingRevival.Core
 {
     public enum Life { Alive, Downed, Dying }
-    public enum Cause { Enemy, Environment, Pvp, Drowning, Scripted, Hazard = Drowning, Unknown = Scripted, PlayerAttack = Pvp, Other = Enemy }
+    public enum Cause { Enemy, Environment, Pvp, Drowning, Scripted }
     public enum Tier { Minor, Medium, Major, None }
-    public enum TransactionPhase { Channeling, Preparing, Committed, Aborted, Holding = Channeling, Consuming = Preparing, Cancelled = Aborted }
+    public enum TransactionPhase { Channeling, Preparing, Committed, Aborted }
 
     public sealed class Rules
     {

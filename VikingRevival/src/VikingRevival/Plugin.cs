@@ -42,7 +42,7 @@ public sealed class Plugin:BaseUnityPlugin{
         // The server window is requested only when the server state is fresh (under 3 s old) and
         // the cause of death is eligible. In every other case the native respawn proceeds
         // untouched.
-        if(fault||!connected||!Rules.EnableRevival||p.IsSwimming()||p.InCutscene()||p.IsTeleporting()||cause==Core.Cause.Hazard||cause==Core.Cause.Unknown||(cause==Core.Cause.PlayerAttack&&!Rules.AllowPvPRevival)){
+        if(fault||!connected||!Rules.EnableRevival||p.IsSwimming()||p.InCutscene()||p.IsTeleporting()||cause==Core.Cause.Drowning||cause==Core.Cause.Scripted||(cause==Core.Cause.Pvp&&!Rules.AllowPvPRevival)){
             Logger.LogInfo("Native death: normal respawn; revival unavailable (authority or death type)."); return;}
         // The server has 3 s to open a window for this event before the lifecycle decision gives
         // up.
@@ -91,7 +91,7 @@ public sealed class Plugin:BaseUnityPlugin{
         bool connected=!fault&&View!=null&&Time.realtimeSinceStartupAsDouble-receivedAt<3;
         var decision=Core.NativeDeathLifecycle.Decide(State(Id(p)),nativeDeathEvent,connected,nativeRespawnRequested,Now,nativeConfirmationUntil);
         if(decision==Core.DeathDecision.Wait)return;
-        if(decision==Core.DeathDecision.Revived)RestoreNativePlayer(p,State(Id(p)));
+        if(decision==Core.DeathDecision.Revive)RestoreNativePlayer(p,State(Id(p)));
         else RespawnNow();
     }
     internal void RespawnNow(){
@@ -205,8 +205,8 @@ public sealed class Plugin:BaseUnityPlugin{
             if(j==null||j.Protocol!=2||j.World!=world)throw new InvalidDataException("Invalid revival journal; preserve file and restore a verified backup.");
             foreach(var p in j.Players)Engine.Players.Add(p.Id,p);
             // A restart cannot resume an in-flight revive, so every active attempt loads as
-            // Cancelled. This lets rescuers holding escrow receive their refund.
-            foreach(var a in j.Attempts){if(Core.RevivalEngine.Active(a))a.Phase=Core.TransactionPhase.Cancelled;Engine.Attempts.Add(a.Id,a);}
+            // Aborted. This lets rescuers holding escrow receive their refund.
+            foreach(var a in j.Attempts){if(Core.RevivalEngine.Active(a))a.Phase=Core.TransactionPhase.Aborted;Engine.Attempts.Add(a.Id,a);}
             // Paused timers restart from the pause end, or from now if that comes first. Example:
             // PauseUntil=100, PausedRemaining=20, loaded at 130, gives a Deadline of 120.
             foreach(var p in Engine.Players.Values){if(p.TimerPaused)p.Deadline=Math.Min(Utc,p.PauseUntil)+p.PausedRemaining;p.TimerPaused=false;p.Attempt="";}
@@ -310,23 +310,23 @@ public sealed class Plugin:BaseUnityPlugin{
         }catch(Exception e){Logger.LogWarning("Rejected invalid authority snapshot: "+e.Message);}
     }
     /// <summary>
-    /// Water, drowning and ocean hits count as hazards before the attacker is checked. Self,
-    /// undefined and edge-of-world hits are always Unknown. A hit with no attacker that is not an
+    /// Water, drowning and ocean hits count as Drowning before the attacker is checked. Self,
+    /// undefined and edge-of-world hits are always Scripted. A hit with no attacker that is not an
     /// EnemyHit counts as environment.
     /// </summary>
-    internal static Core.Cause Classify(HitData hit){if(hit==null)return Core.Cause.Unknown;switch(hit.m_hitType){case HitData.HitType.Drowning:case HitData.HitType.Water:case HitData.HitType.AshlandsOcean:return Core.Cause.Hazard;case HitData.HitType.Self:case HitData.HitType.Undefined:case HitData.HitType.EdgeOfWorld:return Core.Cause.Unknown;}if(hit.GetAttacker() is Player||hit.m_hitType==HitData.HitType.PlayerHit)return Core.Cause.PlayerAttack;return hit.GetAttacker()==null&&hit.m_hitType!=HitData.HitType.EnemyHit?Core.Cause.Environment:Core.Cause.Other;}
+    internal static Core.Cause Classify(HitData hit){if(hit==null)return Core.Cause.Scripted;switch(hit.m_hitType){case HitData.HitType.Drowning:case HitData.HitType.Water:case HitData.HitType.AshlandsOcean:return Core.Cause.Drowning;case HitData.HitType.Self:case HitData.HitType.Undefined:case HitData.HitType.EdgeOfWorld:return Core.Cause.Scripted;}if(hit.GetAttacker() is Player||hit.m_hitType==HitData.HitType.PlayerHit)return Core.Cause.Pvp;return hit.GetAttacker()==null&&hit.m_hitType!=HitData.HitType.EnemyHit?Core.Cause.Environment:Core.Cause.Enemy;}
 
     /// <summary>
     /// Returning false cancels the incoming hit. Damage is blocked during the server's protection
     /// window after a revive, and always while the local player is dead. In that dead state the hit
-    /// is only reported to the server: hazard, unknown and disallowed PvP causes end the downed
+    /// is only reported to the server: drowning, scripted and disallowed PvP causes end the downed
     /// state, while real damage from other sources, poison or burning counts as a hit against the
     /// event.
     /// </summary>
     internal bool Damage(Player p,HitData hit){if(!Owner(p)||Bypass)return true;var s=State(Id(p));if(s!=null&&s.ProtectedUntil>Now&&s.Life==Core.Life.Alive)return false;if(Locked(p)){
-            if(Classify(hit)==Core.Cause.Hazard||Classify(hit)==Core.Cause.Unknown)Send(new Wire{Op="unsafe"});
-            else if(Classify(hit)==Core.Cause.PlayerAttack&&!Rules.AllowPvPRevival)Send(new Wire{Op="unsafe"});
-            else if(hit!=null&&hit.GetTotalDamage()>.1f&&(Classify(hit)==Core.Cause.Other||hit.m_hitType==HitData.HitType.Poisoned||hit.m_hitType==HitData.HitType.Burning))Send(new Wire{Op="hit",Event=s?.Event??pending});return false;}
+            if(Classify(hit)==Core.Cause.Drowning||Classify(hit)==Core.Cause.Scripted)Send(new Wire{Op="unsafe"});
+            else if(Classify(hit)==Core.Cause.Pvp&&!Rules.AllowPvPRevival)Send(new Wire{Op="unsafe"});
+            else if(hit!=null&&hit.GetTotalDamage()>.1f&&(Classify(hit)==Core.Cause.Enemy||hit.m_hitType==HitData.HitType.Poisoned||hit.m_hitType==HitData.HitType.Burning))Send(new Wire{Op="hit",Event=s?.Event??pending});return false;}
         if(hit!=null&&hit.GetTotalDamage()>.1f){CancelHeld();Send(new Wire{Op="hurt"});}return true;}
     void ApplyLocal(Player p){if(p.IsDead()){TickNativeDeath(p);return;}if(HasCompletedEvent(p,State(Id(p))?.Event)&&State(Id(p))?.Life!=Core.Life.Alive)AcknowledgeCompletedDeath(p);p.m_customData.Remove(PendingKey);ProcessEscrow(p);}
     /// <summary>
@@ -352,7 +352,7 @@ public sealed class Plugin:BaseUnityPlugin{
     }
     Core.Tier selected=Core.Tier.Minor;
     ItemDrop.ItemData FindMead(Player p,Core.Tier tier)=>tier==Core.Tier.None?null:p.GetInventory().GetAllItems().FirstOrDefault(i=>i.m_dropPrefab&&i.m_dropPrefab.name==Core.Rules.Prefab(tier)&&i.m_stack>0);
-    void ProcessEscrow(Player p){if(View==null)return;var current=View.Attempts.FirstOrDefault(a=>a.Rescuer==Id(p)&&a.Phase==Core.TransactionPhase.Consuming);
+    void ProcessEscrow(Player p){if(View==null)return;var current=View.Attempts.FirstOrDefault(a=>a.Rescuer==Id(p)&&a.Phase==Core.TransactionPhase.Preparing);
         if(current!=null&&!p.m_customData.ContainsKey(EscrowKey)){
             if(heldAttempt!=current.Id||!Holding()||!InLocalRange(p,current.Target)){Send(new Wire{Op="cancel",Id=current.Id});return;}
             ItemDrop.ItemData mead=current.Tier==Core.Tier.None?null:FindMead(p,current.Tier);
@@ -371,12 +371,12 @@ public sealed class Plugin:BaseUnityPlugin{
         if(split<0)throw new InvalidDataException("Invalid potion escrow receipt; preserve character save.");
         string attempt=escrow.Substring(0,split),receipt=escrow.Substring(split+1);
         var a=View.Attempts.FirstOrDefault(x=>x.Id==attempt);if(a==null)return;
-        // The receipt is resent every frame until the server moves the attempt out of Consuming.
-        if(a.Phase==Core.TransactionPhase.Consuming){Send(new Wire{Op="receipt",Id=attempt,Available=true});return;}
-        if(a.Phase==Core.TransactionPhase.Holding)return;
+        // The receipt is resent every frame until the server moves the attempt out of Preparing.
+        if(a.Phase==Core.TransactionPhase.Preparing){Send(new Wire{Op="receipt",Id=attempt,Available=true});return;}
+        if(a.Phase==Core.TransactionPhase.Channeling)return;
         // Only a cancelled attempt with a potion receipt gets a refund. A completed attempt, or
         // one without a potion, just clears the escrow.
-        if(a.Phase==Core.TransactionPhase.Cancelled&&receipt!=""){
+        if(a.Phase==Core.TransactionPhase.Aborted&&receipt!=""){
             var entry=ItemDrop.ItemData.Load(new ZPackage(Convert.FromBase64String(receipt)));
             var prefab=ObjectDB.instance.GetItemPrefab(entry.Item1);if(!prefab)throw new InvalidDataException("Escrow item prefab missing.");
             var item=prefab.GetComponent<ItemDrop>().m_itemData.Clone();ItemDrop.ItemData.Load(new ZPackage(Convert.FromBase64String(receipt)),item);item.m_dropPrefab=prefab;
@@ -419,7 +419,7 @@ public sealed class Plugin:BaseUnityPlugin{
         // rather than left waiting.
         if(active==null&&Utc-heldStartedAt>1.0){CancelHeld();Notify("Revival not confirmed. Stay near the fallen player and keep holding R.");return;}
         if(active!=null&&!Core.RevivalEngine.Active(active)){
-            if(active.Phase==Core.TransactionPhase.Cancelled)Notify("Revival interrupted");
+            if(active.Phase==Core.TransactionPhase.Aborted)Notify("Revival interrupted");
             heldAttempt="";return;}
         // Hold heartbeats go out every 0.2 s. Once the potion is in escrow, availability is
         // reported as true even though the item has left the inventory.
