@@ -4,9 +4,6 @@ using UnityEngine;
 
 namespace VikingRevival
 {
-    using FieldDirection = AccessTools.FieldRef<Character, Vector3>;
-    using FieldVelocity = AccessTools.FieldRef<Character, Vector3>;
-
     /// <summary>
     /// Runs before each walking update, so a downed, held local player gets no horizontal movement
     /// from input or leftover speed.
@@ -14,8 +11,8 @@ namespace VikingRevival
     [HarmonyPatch(typeof(Character), nameof(Character.UpdateWalking))]
     static class DownedMovementPatch
     {
-        static readonly FieldDirection Direction = AccessTools.FieldRefAccess<Character, Vector3>("m_moveDir");
-        static readonly FieldVelocity Velocity = AccessTools.FieldRefAccess<Character, Vector3>("m_currentVel");
+        static readonly AccessTools.FieldRef<Character, Vector3> Direction = AccessTools.FieldRefAccess<Character, Vector3>("m_moveDir");
+        static readonly AccessTools.FieldRef<Character, Vector3> Velocity = AccessTools.FieldRefAccess<Character, Vector3>("m_currentVel");
 
         static void Prefix(Character __instance)
         {
@@ -33,16 +30,16 @@ namespace VikingRevival
             }
 
             // The field ref writes straight into the character's private field, not into a copy.
-            Direction.Invoke(__instance) = Vector3.zero;
+            Direction(__instance) = Vector3.zero;
 
-            Vector3 velocity = Velocity.Invoke(__instance);
+            Vector3 velocity = Velocity(__instance);
 
             // Only horizontal speed is cleared; y is kept so gravity and falling still apply while
             // held.
             velocity.x = 0f;
             velocity.z = 0f;
 
-            Velocity.Invoke(__instance) = velocity;
+            Velocity(__instance) = velocity;
 
             __instance.SetRun(false);
         }

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using R=HarmonyLib.AccessTools;
+using HarmonyLib;
 using UnityEngine;
 using UI=UnityEngine.UI;
 using Core=VikingRevival.Core;
@@ -37,7 +37,7 @@ public sealed class Plugin:BaseUnityPlugin{
     internal bool CanRespawnNow=>Owner(Player.m_localPlayer)&&Player.m_localPlayer==nativeDeathPlayer&&Player.m_localPlayer.IsDead()&&nativeCompleted&&!nativeRespawnRequested;
     void BeginNativeDeath(Player p){
         if(!Owner(p))return; nativeDeathPlayer=p; nativeCompleted=nativeRespawnRequested=nativeWaiting=nativeTailReached=false; nativeDeathEvent="";
-        var hit=R.FieldRefAccess<Character,HitData>("m_lastHit").Invoke(p); Core.Cause cause=Classify(hit);
+        var hit=AccessTools.FieldRefAccess<Character,HitData>("m_lastHit")(p); Core.Cause cause=Classify(hit);
         bool connected=View!=null&&Time.realtimeSinceStartupAsDouble-receivedAt<3;
         // The server window is requested only when the server state is fresh (under 3 s old) and
         // the cause of death is eligible. In every other case the native respawn proceeds
@@ -107,13 +107,13 @@ public sealed class Plugin:BaseUnityPlugin{
         nativeWaiting=false;Game.instance.CancelInvoke("_RequestRespawn");p.OnRespawn();
         // m_isDead is cleared through reflection because OnRespawn alone does not reset it here.
         // Health comes from the server state, not from whatever the dead avatar held.
-        R.FieldRefAccess<Character,bool>("m_isDead").Invoke(p)=false;p.SetHealth((float)Core.RevivalEngine.RestoredHealth(state.Health,p.GetMaxHealth()));
+        AccessTools.FieldRefAccess<Character,bool>("m_isDead")(p)=false;p.SetHealth((float)Core.RevivalEngine.RestoredHealth(state.Health,p.GetMaxHealth()));
         var visual=p.GetVisual();if(visual)visual.SetActive(true);
         var ragdoll=p.GetRagdoll();
         // Only the owner may destroy the networked ragdoll. Clearing m_ragdoll afterwards stops
         // the player from keeping a reference to a destroyed object.
         if(ragdoll){var view=ragdoll.GetComponent<ZNetView>();if(view&&view.IsValid()&&view.IsOwner())view.Destroy();}
-        R.FieldRefAccess<Player,Ragdoll>("m_ragdoll").Invoke(p)=null;
+        AccessTools.FieldRefAccess<Player,Ragdoll>("m_ragdoll")(p)=null;
         p.m_customData[AppliedKey]=world+":"+state.Event;p.m_customData.Remove(DeathKey);p.m_customData.Remove(CompletedDeathKey);p.m_customData.Remove(PendingKey);
         nativeCompleted=false;nativeDeathPlayer=null;
         Game.instance.SavePlayerProfile(false,false);
@@ -339,7 +339,7 @@ public sealed class Plugin:BaseUnityPlugin{
     /// Later death code expects m_lastHit to exist, so it is filled with an Undefined hit when
     /// missing.
     /// </summary>
-    void PrepareNativeDeath(Player p){ref var lastHit=ref R.FieldRefAccess<Character,HitData>("m_lastHit").Invoke(p);if(lastHit==null)lastHit=new HitData{m_hitType=HitData.HitType.Undefined};
+    void PrepareNativeDeath(Player p){ref var lastHit=ref AccessTools.FieldRefAccess<Character,HitData>("m_lastHit")(p);if(lastHit==null)lastHit=new HitData{m_hitType=HitData.HitType.Undefined};
         string evt=nativeWaiting?nativeDeathEvent:State(Id(p))?.Event;if(string.IsNullOrEmpty(evt))evt=LocalEvent(p,PendingKey);
         if(!string.IsNullOrEmpty(evt))p.m_customData[DeathKey]=world+":"+evt;
         p.m_customData.Remove(PendingKey);p.m_customData.Remove(AppliedKey);pending="";}
