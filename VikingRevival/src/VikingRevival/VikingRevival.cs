@@ -6,12 +6,12 @@ internal static readonly Dictionary<Character,float> Speeds=new(); private stati
 /// with equal parts counts as forward or backward. Example: base speed 2 and backward multiplier
 /// 0.25 give 0.5.
 /// </summary>
-static void Prefix(Character __instance,out(float,bool,bool) __state){ __state=(__instance.m_walkSpeed,Walk(__instance),false); var p=Plugin.Instance; if(p==null||!p.Locked(__instance))return; Vector3 d=__instance.transform.InverseTransformDirection(__instance.GetMoveDir()); Rules r=p.Rules; float m=(float)(Math.Abs(d.x)>Math.Abs(d.z)?r.CrawlLateralSpeedMultiplier:d.z<0?r.CrawlBackwardSpeedMultiplier:r.CrawlForwardSpeedMultiplier); float s=__instance.m_walkSpeed*m; __state.Item3=true; Speeds[__instance]=s; Walk(__instance)=true; __instance.m_walkSpeed=s; __instance.SetRun(false);}
+static void Prefix(Character __instance,out(float speed,bool walk,bool crawling) __state){ __state=(__instance.m_walkSpeed,Walk(__instance),false); var p=Plugin.Instance; if(p==null||!p.Locked(__instance))return; Vector3 d=__instance.transform.InverseTransformDirection(__instance.GetMoveDir()); Rules r=p.Rules; float m=(float)(Math.Abs(d.x)>Math.Abs(d.z)?r.CrawlLateralSpeedMultiplier:d.z<0?r.CrawlBackwardSpeedMultiplier:r.CrawlForwardSpeedMultiplier); float s=__instance.m_walkSpeed*m; __state.crawling=true; Speeds[__instance]=s; Walk(__instance)=true; __instance.m_walkSpeed=s; __instance.SetRun(false);}
 /// <summary>
 /// The finalizer runs even when UpdateWalking throws, so walk speed, the walk flag and the Speeds
 /// entry are always put back; a stale entry would keep overriding speed after the crawl ends.
 /// </summary>
-static Exception? Finalizer(Character __instance,(float,bool,bool) __state,Exception? __exception){ if(__state.Item3){ __instance.m_walkSpeed=__state.Item1; Walk(__instance)=__state.Item2; Speeds.Remove(__instance);} return __exception;}}
+static Exception? Finalizer(Character __instance,(float speed,bool walk,bool crawling) __state,Exception? __exception){ if(__state.crawling){ __instance.m_walkSpeed=__state.speed; Walk(__instance)=__state.walk; Speeds.Remove(__instance);} return __exception;}}
 /// <summary>
 /// Status-effect speed mods run inside UpdateWalking, so the crawl speed recorded by the prefix
 /// replaces any buff or slow for that call only.
