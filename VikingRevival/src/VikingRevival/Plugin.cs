@@ -496,7 +496,7 @@ public sealed class Plugin:BaseUnityPlugin{
         UI.Text timer,instructions,rescueText,progress,feedbackLabel; UI.Button giveUp,respawn,startup;
         string scene; bool visited,open,blocked;
         readonly List<UI.Text> markers=new List<UI.Text>();
-        static readonly Vector2 TL=new Vector2(0,1),C=new Vector2(.5f,.5f); static readonly Color Ink=new Color(.94f,.88f,.73f);
+        static readonly Vector2 TopLeft=new Vector2(0,1),Center=new Vector2(.5f,.5f); static readonly Color Ink=new Color(.94f,.88f,.73f);
         internal bool DeathPanelVisible=>root&&root.activeInHierarchy&&(downed&&downed.activeInHierarchy||death&&death.activeInHierarchy);
         internal NativeInterface(Plugin plugin){owner=plugin;}
         internal void Tick(){
@@ -566,14 +566,14 @@ public sealed class Plugin:BaseUnityPlugin{
             shade=new GameObject("Welcome backdrop",typeof(RectTransform),typeof(UI.Image));shade.transform.SetParent(root.transform,false);
             var fill=(RectTransform)shade.transform;fill.anchorMin=Vector2.zero;fill.anchorMax=Vector2.one;fill.offsetMin=fill.offsetMax=Vector2.zero;
             shade.GetComponent<UI.Image>().color=new Color(0,0,0,.7f);
-            welcome=Panel("Welcome",C,760,620);
+            welcome=Panel("Welcome",Center,760,620);
             Label(welcome,"Viking Revival",32,-24,696,48,32);
             Label(welcome,"How revival works",32,-78,696,32,24);
             var guide=Label(welcome,"A fatal eligible hit causes normal Valheim death: your ragdoll falls and your inventory goes into your tombstone. Death penalties apply once.\n\nFriends loot the tombstone normally with E. Hold R near the fallen player to revive. T cycles available meads and No potion.\n\nMinor / Medium / Major: 8 / 5 / 3 seconds by default. No potion: 16 seconds, restoring minor-mead health. Leaving range, releasing R or rescuer damage interrupts revival.\n\nThe window is 60 seconds by default, regardless of teammate distance. Holding R pauses it; interruption resumes it. Choose Respawn now at any time, or wait for help. Reviving leaves items in the tombstone unless someone already looted them.\n\nThe server and every player must run the same mod version. PvP revival is disabled by default.",32,-128,696,365,20);
             var area=new GameObject("Instructions scroll area",typeof(RectTransform),typeof(UI.Image),typeof(UI.RectMask2D),typeof(UI.ScrollRect));area.transform.SetParent(welcome.transform,false);
-            var viewport=(RectTransform)area.transform;viewport.anchorMin=viewport.anchorMax=TL;viewport.pivot=TL;viewport.anchoredPosition=new Vector2(32,-128);viewport.sizeDelta=new Vector2(696,365);
+            var viewport=(RectTransform)area.transform;viewport.anchorMin=viewport.anchorMax=TopLeft;viewport.pivot=TopLeft;viewport.anchoredPosition=new Vector2(32,-128);viewport.sizeDelta=new Vector2(696,365);
             area.GetComponent<UI.Image>().color=Color.clear;
-            var content=(RectTransform)guide.transform;content.SetParent(area.transform,false);content.anchorMin=content.anchorMax=TL;content.pivot=TL;content.anchoredPosition=Vector2.zero;content.sizeDelta=new Vector2(680,Mathf.Max(365,guide.preferredHeight+16));
+            var content=(RectTransform)guide.transform;content.SetParent(area.transform,false);content.anchorMin=content.anchorMax=TopLeft;content.pivot=TopLeft;content.anchoredPosition=Vector2.zero;content.sizeDelta=new Vector2(680,Mathf.Max(365,guide.preferredHeight+16));
             var scroll=area.GetComponent<UI.ScrollRect>();scroll.viewport=viewport;scroll.content=content;scroll.horizontal=false;scroll.movementType=UI.ScrollRect.MovementType.Clamped;scroll.scrollSensitivity=60;
             startup=Button(welcome,"Show on startup: "+(owner.showWelcome.Value?"Yes":"No"),32,-514,300,38,()=>{owner.showWelcome.Value=!owner.showWelcome.Value;owner.Config.Save();startup.GetComponentInChildren<UI.Text>().text="Show on startup: "+(owner.showWelcome.Value?"Yes":"No");});
             Button(welcome,"Continue",544,-565,184,42,Close);
@@ -592,19 +592,19 @@ public sealed class Plugin:BaseUnityPlugin{
             Label(death,"You died",24,-18,472,40,30);
             Label(death,"Normal death penalties apply.\nRespawn now, or wait for Valheim's normal respawn.",24,-70,472,65,18);
             respawn=Button(death,"Respawn now",160,-153,200,40,owner.RespawnNow);
-            for(int i=0;i<5;i++){var marker=Label(root,"",0,0,270,40,18);var rect=(RectTransform)marker.transform;rect.anchorMin=rect.anchorMax=C;rect.pivot=C;markers.Add(marker);}
+            for(int i=0;i<5;i++){var marker=Label(root,"",0,0,270,40,18);var rect=(RectTransform)marker.transform;rect.anchorMin=rect.anchorMax=Center;rect.pivot=Center;markers.Add(marker);}
             feedbackLabel=Label(root,"",0,0,700,50,20);
-            var line=(RectTransform)feedbackLabel.transform;line.anchorMin=line.anchorMax=new Vector2(.5f,.7f);line.pivot=C;
+            var line=(RectTransform)feedbackLabel.transform;line.anchorMin=line.anchorMax=new Vector2(.5f,.7f);line.pivot=Center;
         }
         GameObject Panel(string name,Vector2 anchor,float width,float height){
             var panel=GUIManager.Instance.CreateWoodpanel(root.transform,anchor,anchor,Vector2.zero,width,height,false);
-            panel.name=name;((RectTransform)panel.transform).pivot=C;return panel;}
+            panel.name=name;((RectTransform)panel.transform).pivot=Center;return panel;}
         UI.Text Label(GameObject parent,string value,float x,float y,float width,float height,int size){
-            var go=GUIManager.Instance.CreateText(value,parent.transform,TL,TL,new Vector2(x,y),GUIManager.Instance.AveriaSerif,size,Ink,false,Color.black,width,height,false);
-            ((RectTransform)go.transform).pivot=TL;var text=go.GetComponent<UI.Text>();text.alignment=TextAnchor.UpperLeft;text.supportRichText=false;text.raycastTarget=false;return text;}
+            var go=GUIManager.Instance.CreateText(value,parent.transform,TopLeft,TopLeft,new Vector2(x,y),GUIManager.Instance.AveriaSerif,size,Ink,false,Color.black,width,height,false);
+            ((RectTransform)go.transform).pivot=TopLeft;var text=go.GetComponent<UI.Text>();text.alignment=TextAnchor.UpperLeft;text.supportRichText=false;text.raycastTarget=false;return text;}
         UI.Button Button(GameObject parent,string value,float x,float y,float width,float height,UnityEngine.Events.UnityAction action){
-            var go=GUIManager.Instance.CreateButton(value,parent.transform,TL,TL,new Vector2(x,y),width,height);
-            ((RectTransform)go.transform).pivot=TL;var button=go.GetComponent<UI.Button>();button.onClick.AddListener(action);return button;}
+            var go=GUIManager.Instance.CreateButton(value,parent.transform,TopLeft,TopLeft,new Vector2(x,y),width,height);
+            ((RectTransform)go.transform).pivot=TopLeft;var button=go.GetComponent<UI.Button>();button.onClick.AddListener(action);return button;}
         void Scale(GameObject panel,float width,float height,float requested){
             var size=((RectTransform)root.transform).rect.size;if(size.x<=32||size.y<=32)return;
             // Example: a 1000x600 root and a 560x260 panel at scale 1 give min(1, 968/560,
