@@ -18,7 +18,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C1_KnockdownLifecycle()
+    public void KnockdownLifecycle()
     {
         var e = Engine();
         Assert.True(e.KnockDown(2, "a", Ok, 0));
@@ -52,7 +52,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C1_KnockdownRefusalsAndRecoveryWindow()
+    public void KnockdownRefusalsAndRecoveryWindow()
     {
         var e = Engine();
         Assert.False(e.KnockDown(2, "", Ok, 0));
@@ -75,7 +75,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C2_ReviveTransaction()
+    public void ReviveTransaction()
     {
         var e = Engine();
         e.KnockDown(2, "a", Ok, 0);
@@ -95,7 +95,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C2_TransactionRefusals()
+    public void TransactionRefusals()
     {
         var e = Engine();
         e.KnockDown(2, "a", Ok, 0);
@@ -123,7 +123,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C3_Rules()
+    public void RulesValidateAndPerTier()
     {
         var r = new Rules();
         r.Validate();
@@ -137,7 +137,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C4_AuthorityRange()
+    public void AuthorityRangeAllows()
     {
         Assert.True(AuthorityRange.Allows(false, false, 2.5, 2.5));
         Assert.False(AuthorityRange.Allows(false, false, 2.6, 2.5));
@@ -150,7 +150,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C5_LocalLifecycleReconcile()
+    public void LocalLifecycleReconcile()
     {
         PlayerState S(Life life, double health = 0, bool ack = false) => new PlayerState { Event = "e", Life = life, Health = health, DeathAcknowledged = ack };
         Assert.Equal(LocalAction.AcknowledgeDeath, LocalLifecycle.Reconcile(S(Life.Dying), "", "e"));
@@ -166,7 +166,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void C6_NativeDeathDecide()
+    public void NativeDeathDecide()
     {
         var downed = new PlayerState { Event = "e", Life = Life.Downed, Deadline = 10 };
         Assert.Equal(DeathDecision.Respawn, NativeDeathLifecycle.Decide(downed, "e", true, true, 0, 3));

@@ -26,7 +26,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P4_ClientTakesSnapshotsFromServerInOrder()
+    public void ClientTakesSnapshotsFromServerInOrder()
     {
         using var w = new World(server: false);
         var server = new Peer(1, server: true);
@@ -52,7 +52,7 @@ public class PlayTests
     static void Host_Dead(Player p) => p.GetComponent<ZNetView>().GetZDO().Set("dead", true);
 
     [Fact]
-    public void P5_FatalHitWaitsForServer_ThenRevivedWithServersHealth()
+    public void FatalHitWaitsForServer_ThenRevivedWithServersHealth()
     {
         using var w = new World("BleedoutSeconds = 5\n");
         w.Local.transform.position = new Vector3(5, 0, 5);
@@ -88,7 +88,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P5_WindowRunsOut_GameRespawns()
+    public void WindowRunsOut_GameRespawns()
     {
         using var w = new World();
         w.Local.transform.position = new Vector3(5, 0, 5);
@@ -109,7 +109,7 @@ public class PlayTests
     [InlineData(HitData.HitType.EnemyHit, false, false, true, false)]
     [InlineData(HitData.HitType.EnemyHit, true, false, false, false)]
     [InlineData(HitData.HitType.EnemyHit, true, true, false, true)]
-    public void P5_OnlyEligibleDeathsGetAWindow(HitData.HitType type, bool pvp, bool allowPvP, bool swimming, bool window)
+    public void OnlyEligibleDeathsGetAWindow(HitData.HitType type, bool pvp, bool allowPvP, bool swimming, bool window)
     {
         using var w = new World(allowPvP ? "AllowPvPRevival = true\n" : "");
         var foe = Friend(w, new Vector3(3, 0, 0), down: false);
@@ -125,7 +125,7 @@ public class PlayTests
     static void Throw() => throw new InvalidOperationException("death broke");
 
     [Fact]
-    public void P5_DeathCutShortOrThrowing_FallsBackToNormalRespawn()
+    public void DeathCutShortOrThrowing_FallsBackToNormalRespawn()
     {
         using var w = new World();
         w.Frames(.3);
@@ -152,7 +152,7 @@ public class PlayTests
     [InlineData("death panel")]
     [InlineData("enter")]
     [InlineData("fallback panel")]
-    public void P6_RespawnNow(string way)
+    public void RespawnNow(string way)
     {
         using var w = new World(way == "death panel" ? "EnableRevival = false\n" : "BleedoutSeconds = 30\n");
         Jotunn.Managers.GUIManager.Headless = way == "fallback panel";
@@ -169,7 +169,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P7_HoldReviveNearDownedFriend_CommitsWithMead()
+    public void HoldReviveNearDownedFriend_CommitsWithMead()
     {
         using var w = new World("BleedoutSeconds = 10\n");
         var mead = w.Mead(2);
@@ -184,7 +184,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P7_ReleaseRangeOrDamageCancel_TimerResumes()
+    public void ReleaseRangeOrDamageCancel_TimerResumes()
     {
         using var w = new World("BleedoutSeconds = 30\nMinorReviveSeconds = 10\n");
         var peer = Friend(w, new Vector3(1, 0, 0));
@@ -209,7 +209,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P7_CyclesMeads_CancelledEscrowRefunds_KeptWhileInventoryFull()
+    public void CyclesMeads_CancelledEscrowRefunds_KeptWhileInventoryFull()
     {
         using var w = new World(server: false);
         var server = new Peer(1, server: true);
@@ -248,7 +248,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P8_DamageRules()
+    public void DamageRules()
     {
         using var w = new World(server: false);
         var server = new Peer(1, server: true);
@@ -274,7 +274,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P9_LockedOutWhileDead()
+    public void LockedOutWhileDead()
     {
         using var w = new World("BleedoutSeconds = 30\n");
         var p = w.Local;
@@ -306,7 +306,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P10_WelcomePanel()
+    public void WelcomePanel()
     {
         using var w = new World(start: false);
         w.Frames(.1);
@@ -326,7 +326,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P10_WorldPanels_MarkersScaleAndWords()
+    public void WorldPanels_MarkersScaleAndWords()
     {
         using var w = new World("BleedoutSeconds = 30\n[Presentation]\nHudScale = 1.5\n", files: "localization.json|{\"hold\":\"Halte Use\",\"bogus\":\"x\"}");
         w.Mead(1);
@@ -342,7 +342,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void P11_PlayerRevivedElsewhereGetsVisualBack()
+    public void PlayerRevivedElsewhereGetsVisualBack()
     {
         using var w = new World();
         var peer = Friend(w, new Vector3(3, 0, 0));

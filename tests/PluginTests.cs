@@ -12,7 +12,7 @@ namespace Tests;
 public class LoadAndServerTests
 {
     [Fact]
-    public void P1_LoadBindsConfigAndPatches_DestroyUnpatches()
+    public void LoadBindsConfigAndPatches_DestroyUnpatches()
     {
         using var w = new World(start: false);
         var cfg = File.ReadAllText(w.Cfg);
@@ -27,7 +27,7 @@ public class LoadAndServerTests
     }
 
     [Fact]
-    public void P1_OldDefaultsMoveTo60_OutOfRangeDisablesRevival()
+    public void OldDefaultsMoveTo60_OutOfRangeDisablesRevival()
     {
         using (var w = new World("BleedoutSeconds = 75\nSecondKnockdownSeconds = 45\nThirdKnockdownSeconds = 25\n", start: false))
             foreach (var key in new[] { "BleedoutSeconds", "SecondKnockdownSeconds", "ThirdKnockdownSeconds" }) Assert.Contains(key + " = 60\n", File.ReadAllText(w.Cfg));
@@ -43,7 +43,7 @@ public class LoadAndServerTests
     }
 
     [Fact]
-    public void P2_JournalLoadsAttemptsCancelledAndSavesAtomically()
+    public void JournalLoadsAttemptsCancelledAndSavesAtomically()
     {
         var journal = new Journal { World = World.WorldUid };
         journal.Players.Add(new PlayerState { Id = 5, Life = Life.Downed, Event = "e", Attempt = "t", TimerPaused = true, PausedRemaining = 20, PauseUntil = 100 });
@@ -58,7 +58,7 @@ public class LoadAndServerTests
     }
 
     [Fact]
-    public void P2_JournalOfAnotherWorldStopsRevivalAndIsLeftAlone()
+    public void JournalOfAnotherWorldStopsRevivalAndIsLeftAlone()
     {
         string text = JsonConvert.SerializeObject(new Journal { World = 78 });
         using var w = new World(files: World.WorldUid + ".native-v2.json|" + text);
@@ -72,7 +72,7 @@ public class LoadAndServerTests
     }
 
     [Fact]
-    public void P3_PeerRequestsChangeServerState()
+    public void PeerRequestsChangeServerState()
     {
         using var w = new World();
         var peer = new Peer(2);
@@ -95,7 +95,7 @@ public class LoadAndServerTests
     }
 
     [Fact]
-    public void P3_RequestsDroppedWithoutHelloSessionOrOwnAvatar()
+    public void RequestsDroppedWithoutHelloSessionOrOwnAvatar()
     {
         using var w = new World();
         var peer = new Peer(2);
@@ -119,7 +119,7 @@ public class LoadAndServerTests
     }
 
     [Fact]
-    public void P3_GonePeerIsDroppedAndItsIdentityFreed()
+    public void GonePeerIsDroppedAndItsIdentityFreed()
     {
         using var w = new World("BleedoutSeconds = 30\n");
         var peer = new Peer(2);
